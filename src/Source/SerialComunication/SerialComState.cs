@@ -1,0 +1,11 @@
+namespace Babbel.SerialComunication
+{
+    public enum SerialComState
+    {
+        Ok,
+        Error,
+        UnauthorizedAccess,
+        NoResponse,
+        ComunicationError
+    }
+}

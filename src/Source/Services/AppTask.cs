@@ -1,0 +1,15 @@
+namespace Babbel.Services
+{
+    public enum AppTask
+    {
+        Nothing,
+        Connect,
+        Disconnect,       
+        Read,
+        Write,
+        ReadFile,
+        WriteFile,
+        WritePaola,
+        Update
+    }
+}

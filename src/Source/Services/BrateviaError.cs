@@ -1,0 +1,14 @@
+namespace Babbel.Services
+{
+    public enum BrateviaError
+    {
+        Ok,
+        SerialPortError,
+        NoPorts,
+        NoResponse,
+        CommunicationError,
+        CorruptedData,
+        DifferentDevice,
+        InvalidFile
+    }
+}

@@ -1,0 +1,14 @@
+namespace Babbel.Services
+{
+    public enum DeviceState
+    {
+        NotConnected,
+        Connected,
+        Searching,
+        Corrupted,
+        Reading,
+        Writing,
+        Updating,
+        Production
+    }
+}
