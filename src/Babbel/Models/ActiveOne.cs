@@ -197,13 +197,13 @@ namespace Babbel.Models
             foreach (var c in this.Currency.Coins)
             {
                 var temp = this.Buffer[H_COINS_MASK + ((c.Channel <= 8) ? 0 : 1)];
-                c.IsEnabled = (temp & (0x80 >> (c.Channel - 1))) > 0;
+                c.IsEnabled = (temp & (0x80 >> ((c.Channel - 1) % 8))) > 0;
             }
 
             foreach (var c in this.Currency.Bills)
             {
                 var temp = this.Buffer[H_BILLS_MASK + ((c.Channel <= 8) ? 0 : 1)];
-                c.IsEnabled = (temp & (0x80 >> (c.Channel - 1))) > 0;
+                c.IsEnabled = (temp & (0x80 >> ((c.Channel - 1) % 8))) > 0;
             }
 
             this.CoinsEnabled = this.Buffer[H_COINS_ENABLED] == 1;

@@ -193,13 +193,13 @@ namespace Babbel.Models
             foreach (var coin in Currency.Coins)
             {
                 byte mask = HBuffer[H_COINS_MASK + ((coin.Channel <= 8) ? 0 : 1)];
-                coin.IsEnabled = (mask & (0x80 >> (coin.Channel - 1))) > 0;
+                coin.IsEnabled = (mask & (0x80 >> ((coin.Channel - 1) % 8))) > 0;
             }
 
             foreach (var bill in Currency.Bills)
             {
                 byte mask = HBuffer[H_BILLS_MASK + ((bill.Channel <= 8) ? 0 : 1)];
-                bill.IsEnabled = (mask & (0x80 >> (bill.Channel - 1))) > 0;
+                bill.IsEnabled = (mask & (0x80 >> ((bill.Channel - 1) % 8))) > 0;
             }
 
             Credit = Utility.BytesToNumber(HBuffer.GetRange(H_CREDIT, 4));
@@ -483,7 +483,7 @@ namespace Babbel.Models
             {
                 if (Units[i].IsEnabled)
                 {
-                    value |= (1 << (length - 1)) >> (i);
+                    value |= (1 << (length - 1)) >> (i - start);
                 }
             }
             return (byte)value;

@@ -9,7 +9,7 @@ namespace Babbel.Services
         Write,
         ReadFile,
         WriteFile,
-        WritePaola,
+        WriteZalteren,
         Update
     }
 }

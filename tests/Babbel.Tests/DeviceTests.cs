@@ -1,0 +1,57 @@
+using Babbel.Services;
+using Xunit;
+
+namespace Babbel.Tests
+{
+    /// <summary> The rules of Device that the tasks rest on. </summary>
+    public class DeviceTests
+    {
+        [Fact]
+        public void UnitOnChannel10StaysEnabledThroughWriteAndRead()
+        {
+            var device = TestDevices.Make(new ViewModel());
+            device.Currency.Coins[9].IsEnabled = true;
+            device.Currency.Bills[9].IsEnabled = true;
+
+            device.Write();
+            device.Currency.Coins[9].IsEnabled = false;
+            device.Currency.Bills[9].IsEnabled = false;
+            device.Read();
+
+            Assert.True(device.Currency.Coins[9].IsEnabled);
+            Assert.True(device.Currency.Bills[9].IsEnabled);
+            Assert.False(device.Currency.Coins[8].IsEnabled);
+        }
+
+        [Fact]
+        public void SetCreditRules()
+        {
+            var device = TestDevices.Make(new ViewModel());
+            var coins = device.Currency.Coins;
+            var bills = device.Currency.Bills;
+
+            coins[0].Value = 5;
+            bills[0].Value = 0.5M;
+            device.SetCredit();
+            Assert.Equal(650, device.CreditMax);
+            Assert.Equal(1, device.CreditIncrement);
+
+            coins[0].Value = 10;
+            bills[0].Value = 20;
+            device.SetCredit();
+            Assert.Equal(65000, device.CreditMax);
+            Assert.Equal(5, device.CreditIncrement);
+
+            bills[2].Value = 100000;
+            device.SetCredit();
+            Assert.Equal(6500000, device.CreditMax);
+
+            foreach (var bill in bills)
+            {
+                bill.Value = 0;
+            }
+            device.SetCredit();
+            Assert.Equal(1, device.CreditIncrement);
+        }
+    }
+}
