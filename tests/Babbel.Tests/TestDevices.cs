@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Xunit;
 
@@ -15,10 +16,15 @@ namespace Babbel.Tests
     /// <summary> Devices for the tests: the stand-in on a port of its own, and configurations made in memory. </summary>
     internal static class TestDevices
     {
+        [ModuleInitializer]
+        internal static void LogToTempFile()
+        {
+            Log.FileName = Path.GetTempFileName();
+        }
+
         /// <summary> A started stand-in, and a model that knows its port only. </summary>
         public static DeviceStandIn Start(string checkCode, out ViewModel model, string flash = null)
         {
-            Log.FileName ??= Path.GetTempFileName();
             string link = TempFile(".port");
             var device = new DeviceStandIn(link, checkCode, flash);
             device.Start();

@@ -28,7 +28,6 @@ namespace Babbel.Tests
         [Fact]
         public void ConnectWithNothingAnsweringGivesNotConnected()
         {
-            Log.FileName ??= Path.GetTempFileName();
             var model = new ViewModel { PortName = TestDevices.TempFile(".port"), SerialPorts = new string[0] };
 
             model.Start(AppTask.Connect);
@@ -151,7 +150,6 @@ namespace Babbel.Tests
 
         private static Device Export(out string file)
         {
-            Log.FileName ??= Path.GetTempFileName();
             var model = new ViewModel();
             model.Device = TestDevices.Make(model);
             file = model.FileName = TestDevices.TempFile(".xml");

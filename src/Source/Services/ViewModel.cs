@@ -221,7 +221,6 @@ namespace Babbel.Services
             {
                 int address = page * length;
                 Com.WriteAll(bytes.GetRange(address, Math.Min(length, bytes.Count - address)), page, address, false, false);
-                Progress = (address + length) * 100 / bytes.Count;
             }
             Read();
         }
