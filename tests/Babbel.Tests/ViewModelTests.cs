@@ -3,7 +3,6 @@ using Babbel.Services;
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using Xunit;
 
