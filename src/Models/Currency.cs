@@ -254,7 +254,7 @@ namespace Babbel.Models
                 {
                     var pixel = new Pixel
                     {
-                        IsChecked = (this.CoinsBuffer[y + IMAGE_INDEX] & (0x10 >> x)) > 0
+                        IsChecked = (this.CoinsBuffer[y + IMAGE_INDEX] & ((1 << (this.Device.ImageX - 1)) >> x)) > 0
                     };
                     this.Image[(y * this.Device.ImageX) + x] = pixel;
                 }

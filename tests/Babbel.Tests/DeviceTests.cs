@@ -1,4 +1,7 @@
+using Babbel.Models;
 using Babbel.Services;
+using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace Babbel.Tests
@@ -52,6 +55,24 @@ namespace Babbel.Tests
             }
             device.SetCredit();
             Assert.Equal(1, device.CreditIncrement);
+        }
+
+        [Fact]
+        public void TkcCurrencyImageKeepsColumnsSixToEightThroughWriteAndRead()
+        {
+            var device = new Device(new ViewModel(), "TKC-ARM_1") { HBuffer = new byte[Device.MIN_HEADER + 4].ToList(), Firmware = "TKC TEST", Version = "1.0" };
+            for (int i = 0; i < device.LANGUAGES_NUMBER; i++)
+            {
+                device.Languages[i] = new Language(device, i, new List<byte>()) { Name = "LANGUAGE " + i, BaseLanguage = device.Languages[0] };
+            }
+            device.Currency = new Currency(device, 1, new byte[device.CURRENCY_LENGTH].ToList(), null);
+            device.Currencies.Add(device.Currency);
+            var image = device.Currency.Image.Select((x, i) => x.IsChecked = i % device.ImageX >= 5).ToList();
+
+            device.Write();
+            device.Currency.Read();
+
+            Assert.Equal(image, device.Currency.Image.Select(x => x.IsChecked));
         }
     }
 }
