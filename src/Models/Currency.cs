@@ -180,9 +180,11 @@ namespace Babbel.Models
         /// <summary>
         /// Initializes a new instance of the <see cref="Currency"/> class.
         /// </summary>
+        /// <param name="device">The device.</param>
         /// <param name="position">The position.</param>
-        public Currency(int position)
+        public Currency(Device device, int position)
         {
+            this.Device = device;
             this.Position = position;
             this.Coins = new Unit[CHANNELS_NUMBER];
             this.Bills = new Unit[CHANNELS_NUMBER];

@@ -200,10 +200,10 @@ namespace Babbel.Stubs
             }
         }
 
-        /// <summary> Keeps the CRC of the packs written from FirstPack (or a pack that says where it goes) to LastPack, then stores it. </summary>
+        /// <summary> Keeps the CRC of the packs written from FirstPack to LastPack, then stores it. </summary>
         private void KeepCRC(int address, List<byte> data, CRCAction action, CRCLocation location)
         {
-            if (action == CRCAction.FirstPack || location != CRCLocation.None)
+            if (action == CRCAction.FirstPack)
             {
                 _crcBytes = new List<byte>();
                 _crcLocation = location;

@@ -27,6 +27,19 @@ namespace Babbel.Tests
         }
 
         [Fact]
+        public void EditedStringLongerThanItsSlotShowsWhatTheDeviceGets()
+        {
+            var device = TestDevices.Make(new ViewModel());
+            var value = device.Languages[0].Strings[1];
+
+            value.Value = "CREDIT IN THE MACHINE";
+            device.Write();
+
+            Assert.Equal("CREDIT IN THE MA", value.Value);
+            Assert.Equal(value.Value, device.Languages[0].Buffer.ReadString(17, 16));
+        }
+
+        [Fact]
         public void SetCreditRules()
         {
             var device = TestDevices.Make(new ViewModel());

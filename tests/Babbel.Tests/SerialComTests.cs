@@ -36,6 +36,10 @@ namespace Babbel.Tests
                 data[50]++;
                 var e = Assert.Throws<BabbelException>(() => model.Com.CheckCRC(0x5000 - 2, data));
                 Assert.Equal(BrateviaError.CorruptedData, e.Error);
+
+                var pack = data.GetRange(0, 17);
+                model.Com.WriteAll(pack, 6, 0x6000, false, true);
+                model.Com.CheckCRC(0x7000 - 2, pack);
             }
         }
 

@@ -54,7 +54,7 @@ namespace Babbel.Tests
             return buffer;
         }
 
-        /// <summary> A CMS-ARM_2 configuration: two languages of three strings, two currencies. </summary>
+        /// <summary> A CMS-ARM_2 configuration: two languages of three strings, two currencies (the first with units outside Unit.GetCode's table). </summary>
         public static Device Make(ViewModel model)
         {
             var device = new Device(model, "CMS-ARM_2") { HBuffer = new byte[Device.MIN_HEADER + 4].ToList(), Firmware = "CMS TEST", Version = "2.0" };
@@ -67,7 +67,7 @@ namespace Babbel.Tests
             {
                 language.BaseLanguage = device.Languages[0];
             }
-            device.Currencies.Add(new Currency(device, 1, Units("EURO", ".05", ".10", "001", "002", "", "", "", "", "", "010"), Units("EURO", "005", "010", "020")));
+            device.Currencies.Add(new Currency(device, 1, Units("EURO", ".05", ".10", "001", "002", ".03", "003", "015", "", "", "010"), Units("EURO", "005", "010", "020", "3K5", "15K", "M15")));
             device.Currencies.Add(new Currency(device, 2, Units("DOLL", ".25", "001"), Units("DOLL", "001", "005")));
             device.Currency = device.Currencies[1];
             device.Currency.Coins[0].IsEnabled = true;

@@ -45,6 +45,10 @@ namespace Babbel.Tests
 
             Assert.Null(model.ErrorMessage);
             TestDevices.AssertSame(made, model.Device);
+
+            model.FileName = Path.Combine(TestDevices.TempFile(""), "export.xml");
+            model.Start(AppTask.WriteFile);
+            Assert.Equal("The file is not a Bratevia Babbel file.", model.ErrorMessage);
         }
 
         [Fact]
@@ -93,6 +97,11 @@ namespace Babbel.Tests
             using (TestDevices.Start("TKC-ARM_1", out ViewModel model))
             {
                 model.Start(AppTask.Connect);
+                model.FileName = TestDevices.TempFile(".bin");
+                model.Start(AppTask.WriteZalteren);
+                Assert.Equal("The file is not a Bratevia Babbel file.", model.ErrorMessage);
+                Assert.Equal(DeviceState.Connected, model.State);
+
                 byte[] bin = new byte[model.Device.PAGE_LENGTH + 100];
                 new Random(1).NextBytes(bin);
                 model.FileName = TestDevices.TempFile(".bin");
@@ -125,6 +134,8 @@ namespace Babbel.Tests
             Utility.WriteString(area, "ENGLISH", 0x1F39, 17);
             Utility.WriteString(area, "DEUTSCH", 0x1F39 + 17, 17);
             Utility.WriteRange(area, new byte[] { 0, 0, 0x40, 0, 0, 1, 0 }.ToList(), 0x1F5B);
+            Utility.WriteRange(area, TestDevices.Units("CUS_A", "001").Concat(TestDevices.Units("CUS_B", "002")).ToList(), 0x1D00);
+            Utility.WriteRange(area, TestDevices.Units("CUS_A", "010").Concat(TestDevices.Units("CUS_B", "020")).ToList(), 0x1E00);
             string file = TestDevices.TempFile(".xml");
             new XElement("babbel", new XAttribute("checkcode", "ACT-ARM_1"), new XElement("buffer", area.BytesToHex())).Save(file);
 
@@ -144,6 +155,8 @@ namespace Babbel.Tests
                 Assert.Equal(new[] { "CUSTOM", "GUTHABEN" }, model.Device.Languages[1].Strings.Select(x => x.Value));
                 Assert.Equal("DEUTSCH", model.Device.Languages[1].Name);
                 Assert.True(model.Device.Currency.Coins[9].IsEnabled);
+                Assert.Equal(new[] { "EURO", "CUS_A", "CUS_B" }, model.Device.Currencies.Select(x => x.Name.Trim()));
+                Assert.Equal(20, model.Device.Currencies[2].Bills[0].Value);
             }
         }
 

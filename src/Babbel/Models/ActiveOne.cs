@@ -169,7 +169,7 @@ namespace Babbel.Models
             this.Currencies = new List<Currency>(2);
             this.Currencies.Add(new Currency(this, 0, this.DefaultCoinsBuffer, this.DefaultBillsBuffer));
 
-            for (var i = 0; i < areas.Count; i += CURRENCY_LENGTH)
+            for (var i = 0; i + CURRENCY_LENGTH <= areas.Count; i += CURRENCY_LENGTH)
             {
                 var coins = areas.GetRange(i, CURRENCY_LENGTH);
                 var bills = billsAreas.GetRange(i, CURRENCY_LENGTH);
@@ -259,8 +259,8 @@ namespace Babbel.Models
 
                 var coins = curr.GetCoinsBuffer();
                 var bills = curr.GetBillsBuffer();
-                Utility.WriteRange(this.Buffer, coins, COINS_AREA);
-                Utility.WriteRange(this.Buffer, bills, BILLS_AREA);
+                Utility.WriteRange(this.Buffer, coins, COINS_AREA + curr.Position - 1);
+                Utility.WriteRange(this.Buffer, bills, BILLS_AREA + curr.Position - 1);
             }
         }
 

@@ -436,7 +436,7 @@ namespace Babbel.Models
             int bAddress = bpage * PAGE_LENGTH;
             List<byte> bBuffer = null;
 
-            List<byte> cBuffer = Com.ReadAll(cpage * PAGE_LENGTH, CURRENCY_LENGTH * MAX_CURRENCIES, true, CRC);
+            List<byte> cBuffer = cpage > 0 ? Com.ReadAll(cpage * PAGE_LENGTH, CURRENCY_LENGTH * MAX_CURRENCIES, true, CRC) : new List<byte>();
             if (cBuffer.Count > 0)
             {
                 if (CRC)

@@ -42,6 +42,7 @@ namespace Babbel.Models
             Position = language.Position;
             Name = language.Name;
             IsSelected = language.IsSelected;
+            BaseLanguage = language.BaseLanguage;
             Strings = new List<LanguageString>();            
             foreach (var l in language.Strings)
             {

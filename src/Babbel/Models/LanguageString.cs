@@ -21,6 +21,7 @@ namespace Babbel.Models
             }
             set
             {
+                value = value.Substring(0, Math.Min(value.Length, Buffer.Count - 1)); // what the string slot holds
                 string v = value.TrimEnd('\0').PadRight(Buffer.Count - 1); // -1 for the terminating byte
                 Chars = v.ToCharArray();
                 for (int i = 0; i < Buffer.Count - 1; i++)

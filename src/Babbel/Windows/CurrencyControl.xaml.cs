@@ -45,7 +45,7 @@ namespace Babbel.Windows
             if (isNew)
             {
                 Currency lastCurrency = device.Currencies.OrderBy(x => x.Position).Last();
-                Currency = new Currency(lastCurrency.Position + 1);
+                Currency = new Currency(device, lastCurrency.Position + 1);
             }
             else
             {

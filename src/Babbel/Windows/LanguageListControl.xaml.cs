@@ -86,7 +86,7 @@ namespace Babbel.Windows
                 MessageBox.Show("Reached Max Languages Number", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
-            Language copyLanguage = new Language(Languages.Count + 1, language);
+            Language copyLanguage = new Language(Device.Languages.First(x => x.Buffer.Count == 0).Position, language);
             LanguageControl copyLanguageGrid = new LanguageControl(this, copyLanguage);
             this.App.Push(copyLanguageGrid);
         }
@@ -97,7 +97,7 @@ namespace Babbel.Windows
         private void Edit_Click(object sender, RoutedEventArgs e)
         {
             Language language = (Language)((Button)sender).Tag;
-            LanguageControl languageGrid = new LanguageControl(this, language);
+            LanguageControl languageGrid = new LanguageControl(this, new Language(Device, language));
             this.App.Push(languageGrid);
         }
 

@@ -53,7 +53,7 @@ namespace Babbel.Windows
             {
                 MessageBox.Show(this._model.ErrorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            if ((AppTask)e.Result == AppTask.WriteFile)
+            else if ((AppTask)e.Result == AppTask.WriteFile)
             {
                 MessageBox.Show($"File saved in '{this._model.FileName}'", "Export File", MessageBoxButton.OK, MessageBoxImage.Information);
             }

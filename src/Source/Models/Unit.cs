@@ -89,7 +89,14 @@ namespace Babbel.Models
                 case 200000.0M: return "M20";
                 case 250000.0M: return "M25";
                 case 500000.0M: return "M50";
-                default: return null;
+                default:
+                    // the other values in the forms that GetValue reads
+                    int value = (int)Value;
+                    return Value < 1 ? Value.ToString(".00", CultureInfo.InvariantCulture)
+                        : Value < 1000 ? value.ToString("000")
+                        : Value < 10000 ? value / 1000 + "K" + value / 100 % 10
+                        : Value < 100000 ? value / 1000 + "K"
+                        : "M" + value / 10000;
             }
         }
     }

@@ -16,6 +16,7 @@ namespace Babbel.SerialComunication
     /// 'B' restart in boot mode, 'F' read flash (boot mode only).
     /// A write with CRCAction FirstPack starts a CRC in the device, NextPack and LastPack go on with it, and LastPack stores it:
     /// at the end of the first pack's page (CRCLocation CurrentPage) or of the next page (NextPage), or right after the last byte written (End).
+    /// A buffer of one pack goes as FirstPack, then an empty LastPack.
     /// </summary>
     public class SerialCom
     {
@@ -102,12 +103,16 @@ namespace Babbel.SerialComunication
                 {
                     action = i == 0 ? CRCAction.FirstPack : CRCAction.NextPack;
                     location = i == 0 ? (twoPages ? CRCLocation.NextPage : CRCLocation.CurrentPage) : CRCLocation.None;
-                    if (i + PACK_LENGTH >= buffer.Count)
+                    if (i > 0 && i + PACK_LENGTH >= buffer.Count)
                     {
                         action = CRCAction.LastPack;
                     }
                 }
                 Write(address + i, buffer.GetRange(i, length), action, location);
+            }
+            if (crc && buffer.Count > 0 && buffer.Count <= PACK_LENGTH)
+            {
+                Write(address + buffer.Count, new List<byte>(), CRCAction.LastPack, CRCLocation.None);
             }
         }
 

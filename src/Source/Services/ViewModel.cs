@@ -107,7 +107,14 @@ namespace Babbel.Services
                         ReadFile();
                         break;
                     case AppTask.WriteFile:
-                        Device.WriteFile(FileName, false);
+                        try
+                        {
+                            Device.WriteFile(FileName, false);
+                        }
+                        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                        {
+                            throw new BabbelException(BrateviaError.InvalidFile);
+                        }
                         break;
                     case AppTask.WriteZalteren:
                         WriteZalteren();
@@ -215,7 +222,15 @@ namespace Babbel.Services
         private void WriteZalteren()
         {
             State = DeviceState.Writing;
-            List<byte> bytes = File.ReadAllBytes(FileName).ToList();
+            List<byte> bytes;
+            try
+            {
+                bytes = File.ReadAllBytes(FileName).ToList();
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                throw new BabbelException(BrateviaError.InvalidFile);
+            }
             int length = Device.PAGE_LENGTH;
             for (int page = 0; page * length < bytes.Count; page++)
             {
