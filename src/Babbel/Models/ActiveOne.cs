@@ -163,16 +163,16 @@ namespace Babbel.Models
             }
 
             // Read currencies
-            var areas = this.Buffer.GetRange(COINS_AREA, CURRENCIES_MAX_LENGTH);
-            var billsAreas = this.Buffer.GetRange(BILLS_AREA, CURRENCIES_MAX_LENGTH);
+            var coinsArea = this.Buffer.GetRange(COINS_AREA, CURRENCIES_MAX_LENGTH);
+            var billsArea = this.Buffer.GetRange(BILLS_AREA, CURRENCIES_MAX_LENGTH);
 
             this.Currencies = new List<Currency>(2);
             this.Currencies.Add(new Currency(this, 0, this.DefaultCoinsBuffer, this.DefaultBillsBuffer));
 
-            for (var i = 0; i + CURRENCY_LENGTH <= areas.Count; i += CURRENCY_LENGTH)
+            for (var i = 0; i + CURRENCY_LENGTH <= coinsArea.Count; i += CURRENCY_LENGTH)
             {
-                var coins = areas.GetRange(i, CURRENCY_LENGTH);
-                var bills = billsAreas.GetRange(i, CURRENCY_LENGTH);
+                var coins = coinsArea.GetRange(i, CURRENCY_LENGTH);
+                var bills = billsArea.GetRange(i, CURRENCY_LENGTH);
 
                 if (coins.All(x => x == 0xFF))
                 {
@@ -194,16 +194,16 @@ namespace Babbel.Models
                 throw new BabbelException(BrateviaError.CorruptedData);
             }
 
-            foreach (var c in this.Currency.Coins)
+            foreach (var coin in this.Currency.Coins)
             {
-                var temp = this.Buffer[H_COINS_MASK + ((c.Channel <= 8) ? 0 : 1)];
-                c.IsEnabled = (temp & (0x80 >> ((c.Channel - 1) % 8))) > 0;
+                var mask = this.Buffer[H_COINS_MASK + ((coin.Channel <= 8) ? 0 : 1)];
+                coin.IsEnabled = (mask & (0x80 >> ((coin.Channel - 1) % 8))) > 0;
             }
 
-            foreach (var c in this.Currency.Bills)
+            foreach (var bill in this.Currency.Bills)
             {
-                var temp = this.Buffer[H_BILLS_MASK + ((c.Channel <= 8) ? 0 : 1)];
-                c.IsEnabled = (temp & (0x80 >> ((c.Channel - 1) % 8))) > 0;
+                var mask = this.Buffer[H_BILLS_MASK + ((bill.Channel <= 8) ? 0 : 1)];
+                bill.IsEnabled = (mask & (0x80 >> ((bill.Channel - 1) % 8))) > 0;
             }
 
             this.CoinsEnabled = this.Buffer[H_COINS_ENABLED] == 1;

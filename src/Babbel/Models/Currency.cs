@@ -168,9 +168,9 @@ namespace Babbel.Models
             if (billsXml != null)
             {
                 this.BillsBuffer = new List<byte>();
-                foreach (var coin in billsXml.Elements())
+                foreach (var bill in billsXml.Elements())
                 {
-                    this.BillsBuffer.AddRange(coin.Value.HexToBytes());
+                    this.BillsBuffer.AddRange(bill.Value.HexToBytes());
                 }
             }
 

@@ -397,7 +397,7 @@ namespace Babbel.Models
             //currency
             foreach(var currency in Currencies)
             {
-                XElement xCurrenc = new XElement("currency",
+                XElement xCurrency = new XElement("currency",
                     new XAttribute("position", currency.Position));
                 if(currency.CoinsBuffer != null)
                 {
@@ -408,7 +408,7 @@ namespace Babbel.Models
                         XElement buffer = new XElement("buffer", Utility.BytesToHex(currency.CoinsBuffer.GetRange(i, length)));
                         coins.Add(buffer);
                     }
-                    xCurrenc.Add(coins);
+                    xCurrency.Add(coins);
                 }
                 
                 if (currency.BillsBuffer != null)
@@ -420,9 +420,9 @@ namespace Babbel.Models
                         XElement buffer = new XElement("buffer", Utility.BytesToHex(currency.BillsBuffer.GetRange(i, length)));
                         bills.Add(buffer);
                     }
-                    xCurrenc.Add(bills);
+                    xCurrency.Add(bills);
                 }
-                xml.Add(xCurrenc);
+                xml.Add(xCurrency);
 
             }
 
@@ -476,12 +476,12 @@ namespace Babbel.Models
                 Currencies.Add(new Currency(this, id++, cBuf, bBuf));
             }
         }
-        public byte GetMask(Unit[] Units, int start, int length)
+        public byte GetMask(Unit[] units, int start, int length)
         {
             int value = 0;
             for (int i = start; i < start + length; i++)
             {
-                if (Units[i].IsEnabled)
+                if (units[i].IsEnabled)
                 {
                     value |= (1 << (length - 1)) >> (i - start);
                 }

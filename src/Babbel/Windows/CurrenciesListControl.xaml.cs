@@ -45,7 +45,7 @@ namespace Babbel.Windows
                 this.Currencies.Add(currency);
             }
             this.DataContext = this;
-            LanguagesList.ItemsSource = this.Currencies;
+            CurrenciesList.ItemsSource = this.Currencies;
         }
 
         /// <summary> Resturns the page back to the MainPage. </summary>
