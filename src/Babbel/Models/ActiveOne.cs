@@ -126,8 +126,8 @@ namespace Babbel.Models
         public override void ReadCom()
         {
             this.Buffer = this.Com.ReadAll(0, AREA_LENGTH, false, true);
-            var crcHeader = this.Buffer.GetRange(8190, 2).BytesToNumber();
-            var crc = this.Buffer.GetRange(0, 8190).CalculateCRC();
+            var crcHeader = this.Buffer.GetRange(AREA_LENGTH - 2, 2).BytesToNumber();
+            var crc = this.Buffer.GetRange(0, AREA_LENGTH - 2).CalculateCRC();
             if (crcHeader != crc)
             {
                 throw new BabbelException(BrateviaError.CorruptedData);
@@ -148,9 +148,9 @@ namespace Babbel.Models
             this.DefaultBillsBuffer = this.Com.ReadFlashAll(FLASH_BILLS, CURRENCY_LENGTH);
 
             // Read header
-            this.Firmware = this.Buffer.ReadString(H_FIRMWARE, 32);
-            this.Version = this.Buffer.ReadString(H_VERSION, 8);
-            var selection = this.Buffer.ReadString(H_SELECTION, 17);
+            this.Firmware = this.Buffer.ReadString(H_FIRMWARE, H_FIRMWARE_LENGTH);
+            this.Version = this.Buffer.ReadString(H_VERSION, H_VERSION_LENGTH);
+            var selection = this.Buffer.ReadString(H_SELECTION, H_STRING_LENGTH);
 
             // Read languages
             var currLangBuffer = this.Buffer.GetRange(0, this.LanguageLength);
@@ -159,7 +159,7 @@ namespace Babbel.Models
             for (var i = 0; i < LANGUAGES_NUMBER; i++)
             {
                 this.Languages[i].IsSelected = i < selection.Length && selection[i] == '1';
-                this.Languages[i].Name = this.Buffer.ReadString(H_LANG_NAMES + (17 * i), 17);
+                this.Languages[i].Name = this.Buffer.ReadString(H_LANG_NAMES + (H_STRING_LENGTH * i), H_STRING_LENGTH);
             }
 
             // Read currencies
@@ -219,8 +219,8 @@ namespace Babbel.Models
         /// </summary>
         public override void Write()
         {
-            Utility.WriteString(this.Buffer, this.Firmware, H_FIRMWARE, 32);
-            Utility.WriteString(this.Buffer, this.Version, H_VERSION, 8);
+            Utility.WriteString(this.Buffer, this.Firmware, H_FIRMWARE, H_FIRMWARE_LENGTH);
+            Utility.WriteString(this.Buffer, this.Version, H_VERSION, H_VERSION_LENGTH);
 
             var selection = string.Empty;
             foreach (var language in this.Languages)
@@ -228,13 +228,12 @@ namespace Babbel.Models
                 selection += language.IsSelected ? "1" : "0";
             }
 
-            Utility.WriteString(this.Buffer, selection, H_SELECTION, 17);
+            Utility.WriteString(this.Buffer, selection, H_SELECTION, H_STRING_LENGTH);
 
             for (var i = 0; i < this.Languages.Length; i++)
             {
-                var lang = this.Languages[i];
-                var name = lang.Name.CenterString(16);
-                Utility.WriteString(this.Buffer, name, H_LANG_NAMES + (i * 17), 17);
+                var name = this.Languages[i].Name.CenterString(H_STRING_LENGTH - 1);
+                Utility.WriteString(this.Buffer, name, H_LANG_NAMES + (i * H_STRING_LENGTH), H_STRING_LENGTH);
             }
 
             this.Buffer[H_CURRENCY_POSITION] = (byte)this.Currency.Position;
@@ -276,9 +275,9 @@ namespace Babbel.Models
 
             // Update languages and currencies
             var bufferLength = this.Buffer.Count - 2;
-            for (var i = 0; i < bufferLength; i += 32)
+            for (var i = 0; i < bufferLength; i += SerialCom.PACK_LENGTH)
             {
-                var len = (i + 32) > bufferLength ? bufferLength - i : 32;
+                var len = (i + SerialCom.PACK_LENGTH) > bufferLength ? bufferLength - i : SerialCom.PACK_LENGTH;
                 var action = CRCAction.NextPack;
                 var crcLocation = CRCLocation.None;
                 if (i == 0)
@@ -287,7 +286,7 @@ namespace Babbel.Models
                     crcLocation = CRCLocation.End;
                 }
 
-                if ((i + 32) >= this.Buffer.Count)
+                if ((i + SerialCom.PACK_LENGTH) >= this.Buffer.Count)
                 {
                     action = CRCAction.LastPack;
                 }

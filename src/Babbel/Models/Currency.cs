@@ -241,9 +241,9 @@ namespace Babbel.Models
 
             for (var i = 0; i < CHANNELS_NUMBER; i++)
             {
-                var coin = this.CoinsBuffer.GetRange(i * 3, 3).BytesToString();
+                var coin = this.CoinsBuffer.GetRange(i * CODE_LENGTH, CODE_LENGTH).BytesToString();
                 var bill = this.BillsBuffer != null
-                        ? this.BillsBuffer.GetRange(i * 3, 3).BytesToString()
+                        ? this.BillsBuffer.GetRange(i * CODE_LENGTH, CODE_LENGTH).BytesToString()
                         : "\0\0\0";
                 this.Coins[i] = new Unit(i + 1, coin);
                 this.Bills[i] = new Unit(i + 1, bill);
@@ -262,8 +262,8 @@ namespace Babbel.Models
                 }
             }
 
-            this.Name = this.CoinsBuffer.GetRange(this.Device.CurrencyNameUpperIndex, 5).BytesToString();
-            this.Id = this.CoinsBuffer.GetRange(this.Device.CURR_ID_INDEX, 2).BytesToString();
+            this.Name = this.CoinsBuffer.GetRange(this.Device.CurrencyNameUpperIndex, NAME_LENGTH).BytesToString();
+            this.Id = this.CoinsBuffer.GetRange(this.Device.CURR_ID_INDEX, ID_LENGTH).BytesToString();
         }
 
         /// <summary>
@@ -286,9 +286,9 @@ namespace Babbel.Models
             for (int k = 0; k < units.Length; k++)
             {
                 var u = units[k].GetCode();
-                for (var i = 0; i < 3; i++)
+                for (var i = 0; i < CODE_LENGTH; i++)
                 {
-                    buffer[(k * 3) + i] = (byte)u[i];
+                    buffer[(k * CODE_LENGTH) + i] = (byte)u[i];
                 }
             }
 
