@@ -60,7 +60,6 @@ namespace Babbel.Models
             Buffer = new List<byte>(original.Buffer);
             Strings = new List<LanguageString>();
 
-            BaseLanguage = original;
             foreach (var l in BaseLanguage.Strings)
             {
                 Strings.Add(new LanguageString(this, l));
